@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using Xamarin.InsightsCore.States;
+
+namespace Xamarin.InsightsCore
+{
+    internal class PortableTrackEventArgs : EventArgs
+    {
+        public string ID;
+        public IDictionary<string, string> Data;
+
+        public PortableTrackEventArgs(string id, IDictionary<string, string> data)
+        {
+            ID = id;
+            Data = data;
+        }
+    }
+
+    /// <summary>
+    /// DisableInsights true makes the Core silently disable itself when the exception is handled.
+    /// </summary>
+    internal class PortableUnhandledExceptionEventArgs : EventArgs
+    {
+        public PortableUnhandledExceptionEventArgs(Exception exception) : this(exception, false)
+        {
+        }
+
+        public PortableUnhandledExceptionEventArgs(Exception exception, bool disableInsights)
+        {
+            Exception = exception;
+            DisableInsights = disableInsights;
+        }
+
+        public PortableUnhandledExceptionEventArgs()
+        {
+        }
+
+        public Exception Exception { get; set; }
+
+        public bool DisableInsights;
+    }
+
+    internal class PortableCrashBlobEventArgs : EventArgs
+    {
+        public PortableCrashBlobEventArgs(byte[] blob, string type)
+        {
+            Blob = blob;
+            BlobType = type;
+        }
+
+        public byte[] Blob { get; set; }
+        public string BlobType { get; set; }
+    }
+
+    internal class FuzzyNetworkChangeEventArgs : EventArgs
+    {
+        public readonly FuzzyNetworkState State;
+        public readonly string DetailedNetworkType;
+
+        /// <summary>
+        /// Derives a generic detail string from the state; the other constructor takes a
+        /// platform-specific one.
+        /// </summary>
+        public FuzzyNetworkChangeEventArgs(FuzzyNetworkState state)
+        {
+            State = state;
+            switch (state)
+            {
+                case FuzzyNetworkState.Unlimited:
+                    DetailedNetworkType = "wifi";
+                    break;
+                case FuzzyNetworkState.Limited:
+                    DetailedNetworkType = "cellular";
+                    break;
+                case FuzzyNetworkState.Expensive:
+                    DetailedNetworkType = "roaming";
+                    break;
+                default:
+                    DetailedNetworkType = "unavailable";
+                    break;
+            }
+        }
+
+        public FuzzyNetworkChangeEventArgs(FuzzyNetworkState state, string detailedNetworkType)
+        {
+            State = state;
+            DetailedNetworkType = detailedNetworkType;
+        }
+    }
+
+    internal class BackgroundedChangedEventArgs : EventArgs
+    {
+        public BackgroundedChangedEventArgs(bool isBackgrounded)
+        {
+            IsBackgrounded = isBackgrounded;
+        }
+
+        public bool IsBackgrounded;
+    }
+}
