@@ -11,7 +11,6 @@ using Xamarin.InsightsCore.Attributes;
 using System.Security.Cryptography;
 using Xamarin.InsightsCore.Json;
 
-using Xamarin.InsightsCore.Messages;
 using Xamarin.InsightsCore.States;
 
 namespace Xamarin.InsightsCore

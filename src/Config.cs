@@ -1,10 +1,6 @@
 /*
  * Process-wide switches that the communication and collection code read from any thread.
  */
-using Xamarin.InsightsCore.Metrics;
-using Xamarin.InsightsCore.Requests;
-using Xamarin.InsightsCore.ProviderModels;
-using Xamarin.InsightsCore.Exceptions;
 
 
 namespace Xamarin.InsightsCore

@@ -144,7 +144,7 @@ namespace Xamarin.InsightsCore
         /// An empty or whitespace key throws; the debug key gets no-op poster and network objects,
         /// and any other key gets the platform poster.
         /// </summary>
-        public void Initialize(string clientApiKey)
+        public void Initialize(string clientApiKey, bool blockOnStartupCrashes = false)
         {
             if (string.IsNullOrWhiteSpace(clientApiKey))
                 throw new InvalidInitialization("ApiKey is empty");
@@ -160,7 +160,7 @@ namespace Xamarin.InsightsCore
 
             var webPoster = Device.PlatformServices.CreateWebPoster();
             var availability = new NetworkAvailability(webPoster);
-            Initialize(clientApiKey, new WebApi(clientApiKey), availability, webPoster);
+            Initialize(clientApiKey, new WebApi(clientApiKey), availability, webPoster, blockOnStartupCrashes);
         }
 
         /// <summary>
@@ -201,6 +201,8 @@ namespace Xamarin.InsightsCore
             // An invalid-key hint replaces this Core with a debug-mode one and removes its stored
             // data.
             MessageBus.AddListener(MessageBusEvent.HintInvalidKey, (eventName, extraData) => DisableInsights());
+            // The collector asks for device info when it has none; it is sent even when unchanged.
+            MessageBus.AddListener(MessageBusEvent.SendDeviceInfo, (eventName, extraData) => messageProcessor.SubmitDeviceInfo(true));
 
             messageProcessor.Track("X-App-State", "status", "Started");
 

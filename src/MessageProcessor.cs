@@ -310,11 +310,11 @@ namespace Xamarin.InsightsCore
 			}
 		}
 
-		public void SubmitDeviceInfo()
+		public void SubmitDeviceInfo(bool evenWhenUnchanged = false)
 		{
 			if(DoChecks())
 				return;
-			Webapi.SubmitDeviceInfo(new DeviceInfo(this.UserIdentity, Device.PlatformServices.GetDeviceInfoData()));
+			Webapi.SubmitDeviceInfo(new DeviceInfo(this.UserIdentity, Device.PlatformServices.GetDeviceInfoData()), evenWhenUnchanged);
 			dirtied = true;
 		}
 
