@@ -18,6 +18,9 @@ namespace Xamarin.InsightsCore
     {
         private string apiHost { 
             get {
+                // INSIGHTS_API_HOST, when set, points every key at that collector.
+                if (!string.IsNullOrEmpty (Environment.GetEnvironmentVariable ("INSIGHTS_API_HOST")))
+                    return Environment.GetEnvironmentVariable ("INSIGHTS_API_HOST");
                 // Keys starting with "eu-" are sent to a second collector host; all other keys go
                 // to the default one.
                 if (apiKey.StartsWith ("eu-"))
@@ -167,7 +170,8 @@ namespace Xamarin.InsightsCore
             // Deleting each returned name, including the skipped one, is what advances the loop;
             // an exception from SendData leaves that file in place and ends the loop.
             while ((nameHelper = JournalManager.GetOldestJournalFilenameFromConfigDirectory (this.apiKey)) != null) {
-                if (nameHelper.JournalName != skipJournalFilename) {
+                // A saved journal is listed under its name with ".gz" when compressed.
+                if (nameHelper.JournalName != skipJournalFilename && nameHelper.JournalName != skipJournalFilename + ".gz") {
                     // Rechecked for each file, so losing the network partway through returns false
                     // and keeps the remaining files.
                     if (!networkAvailability.IsActive)
