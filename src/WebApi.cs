@@ -85,12 +85,19 @@ namespace Xamarin.InsightsCore
             MessageBus.FireEvent(MessageBusEvent.HintNewData);
         }
 
+        /// <summary>
+        /// Takes back the blobs of a journal that failed to send; a taken journal's own file is
+        /// deleted, since its blobs are now saved with the current journal and would be sent twice.
+        /// </summary>
         public void AddBlobsToCache(IEnumerable<ApiBlob> blobs)
         {
             lock (journalLock) {
                 foreach (var blob in blobs)
                     journal.Enqueue(blob);
             }
+            var taken = blobs as Journal;
+            if (taken != null)
+                taken.DeleteFile();
         }
 
         public bool HasCachedData()
