@@ -5,11 +5,14 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xamarin;
 using Xamarin.InsightsCore;
 using Xamarin.InsightsCore.Attributes;
+using FuzzyNetworkState = Xamarin.InsightsCore.States.FuzzyNetworkState;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,6 +26,7 @@ namespace InsightsCore.Tests
 		public readonly List<string> Posted = new List<string>();
 		public int Pings;
 		public string Prefix;
+		public bool FailPosts, RequestDeviceInfo;
 
 		public Listener(string key)
 		{
@@ -37,6 +41,9 @@ namespace InsightsCore.Tests
 					if (c.Request.Url.AbsolutePath.EndsWith("ping")) {
 						Pings++;
 						c.Response.AddHeader(c.Request.QueryString["apikey"] == key ? "X-Pong" : "X-Key-Not-Found", "1");
+						if (RequestDeviceInfo) c.Response.AddHeader("X-Request-DeviceInfo", "1");
+					} else if (FailPosts) {
+						c.Response.StatusCode = 500;
 					} else {
 						var body = new MemoryStream();
 						new GZipStream(c.Request.InputStream, CompressionMode.Decompress).CopyTo(body);
@@ -63,6 +70,13 @@ namespace InsightsCore.Tests
 
 		public void Dispose()
 		{
+			Reset();
+			Environment.SetEnvironmentVariable("INSIGHTS_API_HOST", null);
+		}
+
+		// What a process exit clears: the static state of Device, Config, MessageBus and NetworkAvailability.
+		static void Reset()
+		{
 			try { if (Device.core != null) Device.core.Dispose(); } catch (NullReferenceException) { } // a Core never initialized
 			Device.core = null;
 			Device.platformServices = null;
@@ -70,11 +84,21 @@ namespace InsightsCore.Tests
 			Config.disableCollection = Config.disableDataCommunication = Config.clientDebugMode = false;
 			Config.DisableExceptionCatching = false;
 			Device.DisabledCollectionTypes = Insights.CollectionTypes.None;
-			foreach (var name in new[] { "clientPoster" })
-				typeof(NetworkAvailability).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			typeof(NetworkAvailability).GetField("clientPoster", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			typeof(NetworkAvailability).GetField("testCommunicationResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-			Environment.SetEnvironmentVariable("INSIGHTS_API_HOST", null);
 		}
+
+		string Journals {
+			get {
+				var d = Path.Combine(folder, "InsightsCore");
+				return string.Join("\n", Files.Where(f => f.Contains("Journal")).Select(f => {
+					using (var gz = new GZipStream(File.OpenRead(Path.Combine(d, f)), CompressionMode.Decompress))
+						return new StreamReader(gz).ReadToEnd();
+				}));
+			}
+		}
+
+		static void WaitFor(Func<bool> condition, int tries = 100) { for (int i = 0; i < tries && !condition(); i++) Thread.Sleep(100); }
 
 		string[] Files { get { var d = Path.Combine(folder, "InsightsCore"); return Directory.Exists(d) ? Directory.GetFiles(d).Select(Path.GetFileName).ToArray() : new string[0]; } }
 
@@ -108,7 +132,145 @@ namespace InsightsCore.Tests
 				Assert.Contains("clicked", all);
 				Assert.Contains(Xamarin.InsightsCore.Resources.TrackStrings.TrackTime.Key, all);
 				Assert.Contains("System.InvalidOperationException", all);
+
+				// Blank ids only warn; a round with nothing new posts nothing.
+				Insights.Identify(" ", "Email", "x");
+				Insights.Track(" ");
+				var posts = collector.Posted.Count;
+				Insights.SendAllPendingData().Wait();
+				Assert.Equal(posts, collector.Posted.Count);
 			}
+		}
+
+		[Fact]
+		public void FailedPostBacksOffAndTakesBlobsBackOnce()
+		{
+			using (var collector = new Listener("abc123") { FailPosts = true }) {
+				Insights.Initialize("abc123");
+				Insights.Track("clicked");
+				Insights.Save().Wait();
+				Insights.SendAllPendingData().Wait();
+				WaitFor(() => Device.Core.WebApi.HasCachedData());
+				var manager = typeof(Core).GetField("communicationManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device.Core);
+				Assert.Equal(1, (int)typeof(CommunicationManager).GetField("networkFaults", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager));
+				Assert.True(Device.Core.WebApi.HasCachedData());
+				Assert.DoesNotContain(Files, f => f.Contains("Journal"));
+
+				collector.FailPosts = false;
+				Insights.Save().Wait();
+				Insights.SendAllPendingData().Wait();
+				WaitFor(() => collector.All.Contains("clicked"));
+				Assert.Single(collector.All.Split("clicked").Skip(1));
+			}
+		}
+
+		[Fact]
+		public void OldJournalsAreSentOldestFirst()
+		{
+			using (var collector = new Listener("abc123")) {
+				Insights.Initialize("abc123");
+				foreach (var (stamp, id) in new[] { (200, "newer"), (100, "older") }) {
+					var api = new WebApi("abc123");
+					api.SubmitTrackInformation(id, null);
+					var journal = api.TakeJournal();
+					journal.SetJournalName(stamp, "abc123");
+					journal.WriteToDisk();
+				}
+				Insights.SendAllPendingData().Wait();
+				WaitFor(() => collector.All.Contains("newer"));
+				Assert.True(collector.All.IndexOf("older") < collector.All.IndexOf("newer"));
+				Assert.DoesNotContain(Files, f => f.Contains("Journal"));
+			}
+		}
+
+		[Fact]
+		public void DeviceInfoIsSentWhenTheCollectorAsks()
+		{
+			using (var collector = new Listener("abc123") { RequestDeviceInfo = true }) {
+				Insights.Initialize("abc123");
+				Insights.SendAllPendingData().Wait();
+				// Well before Core's own device info, 5 s after start.
+				WaitFor(() => collector.All.Contains("PlatformID"), 30);
+				Assert.Contains("PlatformID", collector.All);
+			}
+		}
+
+		[Fact]
+		public void UnobservedTaskExceptionWritesMarkerAndJournal()
+		{
+			Insights.Initialize("abc123");
+			DropFaultedTask();
+			for (int i = 0; i < 50 && !Files.Contains("xamPendingStartupCrashReport-abc123.note"); i++) {
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				Thread.Sleep(100);
+			}
+			Assert.Contains("xamPendingStartupCrashReport-abc123.note", Files);
+			var journal = Journals;
+			Assert.Contains("Crashed", journal);
+			Assert.Contains("X-Unhandled-Exception", journal);
+			Assert.Contains("unobserved", journal);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void DropFaultedTask()
+		{
+			var task = new Task(() => throw new InvalidOperationException("unobserved"));
+			task.RunSynchronously();
+		}
+
+		[Fact]
+		public void CrashMarkerRules()
+		{
+			Insights.Initialize("abc123");
+			typeof(Core).GetField("startupTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Device.Core, Utilities.GetMillisecondsSinceEpoch() - 6000);
+			Insights.DisableExceptionCatching = true;
+			Device.Core.OnUnhandledException(new Exception("ignored"));
+			Assert.DoesNotContain(Files, f => f.EndsWith(".note"));
+			Insights.DisableExceptionCatching = false;
+			Device.Core.OnUnhandledException(new Exception("late"));
+			Assert.Contains("xamPendingCrashReport-abc123.note", Files);
+			Assert.DoesNotContain("xamPendingStartupCrashReport-abc123.note", Files);
+		}
+
+		[Fact]
+		public void PendingCrashReportIsRaisedOnceAndPurged()
+		{
+			Insights.Initialize("abc123");
+			Device.Core.OnUnhandledException(new Exception("crashed at start"));
+			Reset();
+			var raised = new List<bool>();
+			EventHandler<bool> handler = (s, startup) => raised.Add(startup);
+			Insights.HasPendingCrashReport += handler;
+			try {
+				using (var collector = new Listener("abc123")) {
+					Insights.Initialize("abc123", blockOnStartupCrashes: true);
+					Assert.Equal(new[] { true }, raised);
+					Assert.Contains("crashed at start", collector.All);
+					Assert.DoesNotContain(Files, f => f.EndsWith(".note") || f.Contains("Journal"));
+					Reset();
+					Insights.Initialize("abc123");
+					Assert.Single(raised);
+				}
+			} finally {
+				Insights.HasPendingCrashReport -= handler;
+			}
+		}
+
+		[Fact]
+		public void SwitchesAndPlatformEvents()
+		{
+			Insights.Initialize("abc123");
+			Insights.DisableCollection = true;
+			Insights.Track("hidden");
+			Insights.DisableCollection = false;
+			var platform = Device.PlatformServices;
+			((EventHandler<FuzzyNetworkChangeEventArgs>)typeof(DotNetPlatformServices).GetField("NetworkChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform))(platform, new FuzzyNetworkChangeEventArgs(FuzzyNetworkState.Unlimited));
+			((EventHandler<EventArgs>)typeof(DotNetPlatformServices).GetField("Terminating", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform))(platform, EventArgs.Empty);
+			var journal = Journals;
+			Assert.Contains("X-Network-Change", journal);
+			Assert.Contains("Terminated", journal);
+			Assert.DoesNotContain("hidden", journal);
 		}
 
 		[Fact]
