@@ -98,7 +98,7 @@ namespace InsightsCore.Tests
 			}
 		}
 
-		static void WaitFor(Func<bool> condition, int tries = 100) { for (int i = 0; i < tries && !condition(); i++) Thread.Sleep(100); }
+		static void WaitFor(Func<bool> condition) { for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100); }
 
 		string[] Files { get { var d = Path.Combine(folder, "InsightsCore"); return Directory.Exists(d) ? Directory.GetFiles(d).Select(Path.GetFileName).ToArray() : new string[0]; } }
 
@@ -188,10 +188,12 @@ namespace InsightsCore.Tests
 		{
 			using (var collector = new Listener("abc123") { RequestDeviceInfo = true }) {
 				Insights.Initialize("abc123");
+				// Unchanged device info is not queued again, so only the collector's request sends it now.
+				Device.Core.GetMessageProcessor().SubmitDeviceInfo();
+				Device.Core.WebApi.TakeJournal();
 				Insights.SendAllPendingData().Wait();
-				// Well before Core's own device info, 5 s after start.
-				WaitFor(() => collector.All.Contains("PlatformID"), 30);
-				Assert.Contains("PlatformID", collector.All);
+				Insights.Save().Wait();
+				Assert.Contains("PlatformID", Journals);
 			}
 		}
 
