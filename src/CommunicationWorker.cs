@@ -19,8 +19,9 @@ namespace Xamarin.InsightsCore
         private string apiHost { 
             get {
                 // INSIGHTS_API_HOST, when set, points every key at that collector.
-                if (!string.IsNullOrEmpty (Environment.GetEnvironmentVariable ("INSIGHTS_API_HOST")))
-                    return Environment.GetEnvironmentVariable ("INSIGHTS_API_HOST");
+                var configuredHost = Environment.GetEnvironmentVariable ("INSIGHTS_API_HOST");
+                if (!string.IsNullOrEmpty (configuredHost))
+                    return configuredHost;
                 // Keys starting with "eu-" are sent to a second collector host; all other keys go
                 // to the default one.
                 if (apiKey.StartsWith ("eu-"))

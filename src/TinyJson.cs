@@ -86,9 +86,7 @@ namespace Xamarin.InsightsCore
                 if (!first)
                     builder.Append(',');
                 first = false;
-                WriteString(builder, Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
-                builder.Append(':');
-                Write(builder, entry.Value, depthLeft);
+                WriteMember(builder, Convert.ToString(entry.Key, CultureInfo.InvariantCulture), entry.Value, depthLeft);
             }
             builder.Append('}');
         }
