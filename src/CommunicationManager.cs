@@ -114,7 +114,8 @@ namespace Xamarin.InsightsCore
 
                 var hasMore = false;
 
-                var communicationResult = resultTask.Result;
+                // A faulted or canceled task has no Result; its failure keeps the taken journal.
+                var communicationResult = resultTask.IsFaulted || resultTask.IsCanceled ? CommunicationWorker.CommunicationResult.Failure (resultTask.Exception, journalToSend) : resultTask.Result;
 
                 if (resultTask.IsFaulted || resultTask.IsCanceled) {
                     Device.PlatformServices.LogWarning ("Could not post to webapi: " + resultTask.Exception);
@@ -123,7 +124,8 @@ namespace Xamarin.InsightsCore
 
                     // The taken journal's blobs go back into the current cache so they are retried
                     // on the next round rather than lost.
-                    messageProcessor.AddBlobsToCurrentCache (communicationResult.QueuedJournal);
+                    if (communicationResult.QueuedJournal != null)
+                        messageProcessor.AddBlobsToCurrentCache (communicationResult.QueuedJournal);
 
                } else if (communicationResult.Exception != null) {
                     Device.PlatformServices.LogWarning ("Could not post to webapi: " + communicationResult.Exception.Message);

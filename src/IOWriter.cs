@@ -121,7 +121,8 @@ namespace Xamarin.InsightsCore
 		
 			byte[] result = new byte[0];
 
-			if(readStream.Length < 1)
+			// A decompressing stream has no Length; it is read until it ends.
+			if(readStream.CanSeek && readStream.Length < 1)
 				return result;
 
 			try

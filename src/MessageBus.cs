@@ -1,11 +1,12 @@
 /*
  * Static publish/subscribe hub keyed by MessageBusEvent. Listeners are stored in per-event sets
  * under syncRoot, so adding the same delegate twice registers it once. FireEvent copies the event
- * map under the lock and then calls the listeners outside it, on the caller's thread.
+ * map and its sets under the lock and then calls the listeners outside it, on the caller's thread.
  */
 using System;
 
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Xamarin.InsightsCore
 {
@@ -49,7 +50,7 @@ namespace Xamarin.InsightsCore
 			Dictionary<MessageBusEvent, HashSet<Listener>> eventStorageCopy;
 			lock(syncRoot)
 			{
-				eventStorageCopy = eventStorage == null ? null : new Dictionary<MessageBusEvent, HashSet<Listener>>(eventStorage);
+				eventStorageCopy = eventStorage == null ? null : eventStorage.ToDictionary(entry => entry.Key, entry => new HashSet<Listener>(entry.Value));
 			}
 
 			if(eventStorageCopy == null) return;

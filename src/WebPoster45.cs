@@ -2,10 +2,10 @@
  * Sends HTTP requests to the collection service through one shared HttpClient and turns any status
  * outside 2xx into a WebPostFailed exception. The posting methods feed into each other.
  * WebPostBlob builds the URL from the blob and calls WebPostString, which UTF-8 encodes the text
- * and calls WebPostBytes, which labels the bytes with a content type and posts them. TestPing
- * sends a GET to the host's ping path with the key as a query parameter and returns the response
- * headers, or an empty dictionary on any error. Every call blocks the calling thread until the
- * exchange completes or times out.
+ * (gzipped for GZip) and calls WebPostBytes, which labels the bytes with a content type and posts
+ * them. TestPing sends a GET to the host's ping path with the key as a query parameter and returns
+ * the response headers, or an empty dictionary on any error. Every call blocks the calling thread
+ * until the exchange completes or times out.
  */
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,11 @@ namespace Xamarin.InsightsCore
 
         public void WebPostString (string endpoint, string json, States.CompressionType compressionType = States.CompressionType.GZip)
         {
-            WebPostBytes(endpoint, Encoding.UTF8.GetBytes(json), compressionType);
+            // The text is written through IOWriter, so GZip posts compressed bytes.
+            using (var stream = new System.IO.MemoryStream()) {
+                IOWriter.WriteStringToStream(stream, json, compressionType);
+                WebPostBytes(endpoint, stream.ToArray(), compressionType);
+            }
         }
 
         public IDictionary<string, string> TestPing (string host, string apikey)

@@ -44,10 +44,12 @@ namespace InsightsCore.Tests
 						if (RequestDeviceInfo) c.Response.AddHeader("X-Request-DeviceInfo", "1");
 					} else if (FailPosts) {
 						c.Response.StatusCode = 500;
-					} else {
+					} else try {
 						var body = new MemoryStream();
 						new GZipStream(c.Request.InputStream, CompressionMode.Decompress).CopyTo(body);
 						lock (Posted) Posted.Add(Encoding.UTF8.GetString(body.ToArray()));
+					} catch (InvalidDataException) {
+						c.Response.StatusCode = 400;
 					}
 					c.Response.Close();
 				}
@@ -124,6 +126,7 @@ namespace InsightsCore.Tests
 				catch (Exception e) { Insights.Report(e, "Where", "test", Insights.Severity.Error); }
 				Insights.Save().Wait();
 				Assert.Contains(Files, f => f.Contains("Journal"));
+				Assert.Contains("clicked", IOWriter.ReadDiskImage(Files.First(f => f.Contains("Journal"))));
 				Insights.SendAllPendingData().Wait();
 				for (int i = 0; i < 100 && !collector.All.Contains("boom"); i++) Thread.Sleep(100);
 				var all = collector.All;
@@ -139,6 +142,11 @@ namespace InsightsCore.Tests
 				var posts = collector.Posted.Count;
 				Insights.SendAllPendingData().Wait();
 				Assert.Equal(posts, collector.Posted.Count);
+
+				Assert.Contains("user2", new Xamarin.InsightsCore.Json.Identity("user2", null).GetRepresentation());
+				// A string posted with the default GZip type arrives compressed.
+				new WebPoster45().WebPostString(collector.Prefix + "api/collected", "[\"posted\"]");
+				Assert.Contains("posted", collector.All);
 			}
 		}
 
@@ -269,6 +277,9 @@ namespace InsightsCore.Tests
 			var platform = Device.PlatformServices;
 			((EventHandler<FuzzyNetworkChangeEventArgs>)typeof(DotNetPlatformServices).GetField("NetworkChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform))(platform, new FuzzyNetworkChangeEventArgs(FuzzyNetworkState.Unlimited));
 			((EventHandler<EventArgs>)typeof(DotNetPlatformServices).GetField("Terminating", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform))(platform, EventArgs.Empty);
+			// A listener may add another while its event fires.
+			MessageBus.AddListener(MessageBusEvent.NetworkActive, (e, d) => MessageBus.AddListener(MessageBusEvent.NetworkActive, (e2, d2) => { }));
+			MessageBus.FireEvent(MessageBusEvent.NetworkActive);
 			var journal = Journals;
 			Assert.Contains("X-Network-Change", journal);
 			Assert.Contains("Terminated", journal);

@@ -419,11 +419,12 @@ namespace Xamarin.InsightsCore.Json
 
 		/// <summary>
 		/// Traits are copied into a new dictionary, so writing the identifier key never changes the
-		/// caller's Traits; an existing trait with that key is replaced in the output.
+		/// caller's Traits; an existing trait with that key is replaced in the output. Null traits
+		/// count as none.
 		/// </summary>
 		internal string GetRepresentation()
 		{
-			var combined = new Dictionary<string, string>(Traits);
+			var combined = Traits == null ? new Dictionary<string, string>() : new Dictionary<string, string>(Traits);
 			combined["x-xamarin-identifier"] = Identifier;
 
 			return TinyJson.Serialize(combined);
