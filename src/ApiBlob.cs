@@ -23,9 +23,9 @@ namespace Xamarin.InsightsCore
 
         public string DataString {
             get {
-                // A null or empty cache counts as not yet computed, so the envelope is rendered on
-                // first read.
-                if (string.IsNullOrEmpty (dataStringLazyCached)) {
+                // A null or empty cache counts as not yet computed, so the envelope, if any, is
+                // rendered on first read.
+                if (string.IsNullOrEmpty (dataStringLazyCached) && envelope != null) {
                     dataStringLazyCached = this.envelope.ToString ();
                 }
                 return dataStringLazyCached;
@@ -73,9 +73,9 @@ namespace Xamarin.InsightsCore
 
         public override bool Equals (object obj)
         {
-            // Two blobs are equal whenever their hash codes match, and those codes are derived
-            // from endpoint, revision and data text.
-            return obj != null && obj.GetHashCode () == this.GetHashCode ();
+            // Two blobs are equal when their endpoint, revision and data text match.
+            var other = obj as ApiBlob;
+            return other != null && other.Endpoint == Endpoint && other.ApiRevision == ApiRevision && other.DataString == DataString;
         }
 
         public override string ToString ()

@@ -104,8 +104,9 @@ namespace Xamarin.InsightsCore
             }
             flushQueued = true;
             Utilities.Delay (1000).ContinueWith ((task) => {
-                FlushToDisk (true);
+                // Cleared first, so an update made during the write queues another one.
                 flushQueued = false;
+                FlushToDisk (true);
             }); // schedule a timer to save to disk
         }
 

@@ -212,7 +212,7 @@ namespace Xamarin.InsightsCore
             {
                 //If this is disposed by the time this fires, we don't want it.
                 if (!disposedValue) 
-                    messageProcessor.SubmitDeviceInfo();
+                    messageProcessor?.SubmitDeviceInfo();
             });
 
             // Subscribe to the HasPendingCrashReport to purge startup crash reports before they are sent

@@ -15,6 +15,8 @@ namespace Xamarin.InsightsCore
 	/// </summary>
 	internal static class JournalManager
 	{
+		static readonly object deleteLock = new object();
+
 		/// <summary>
 		/// Search a given directory listing for the oldest file that will match the given filename regexp and the apiKey
 		/// </summary>
@@ -49,7 +51,7 @@ namespace Xamarin.InsightsCore
 		/// <param name="journalFilename">Filename of Journal to delete</param>
 		public static void DeleteJournal(string journalFilename)
 		{
-			lock(journalFilename)
+			lock(deleteLock)
 			{
 				Device.PlatformServices.LogDebug("Deleting Journal: " + journalFilename);
 				IOWriter.DeleteFile(journalFilename);
