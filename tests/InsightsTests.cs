@@ -139,6 +139,7 @@ namespace InsightsCore.Tests
 				// Blank ids only warn; a round with nothing new posts nothing.
 				Insights.Identify(" ", "Email", "x");
 				Insights.Track(" ");
+				WaitFor(() => collector.All.Contains("\"Endpoint\":\"device\""));
 				var posts = collector.Posted.Count;
 				Insights.SendAllPendingData().Wait();
 				Assert.Equal(posts, collector.Posted.Count);
