@@ -128,7 +128,7 @@ namespace InsightsCore.Tests
 				Assert.Contains(Files, f => f.Contains("Journal"));
 				Assert.Contains("clicked", IOWriter.ReadDiskImage(Files.First(f => f.Contains("Journal"))));
 				Insights.SendAllPendingData().Wait();
-				for (int i = 0; i < 100 && !collector.All.Contains("boom"); i++) Thread.Sleep(100);
+				WaitFor(() => collector.All.Contains("boom"));
 				var all = collector.All;
 				Assert.Contains("Started", all);
 				Assert.Contains("u@example.com", all);
@@ -295,7 +295,7 @@ namespace InsightsCore.Tests
 				Insights.Track("clicked");
 				Insights.Save().Wait();
 				Insights.SendAllPendingData().Wait();
-				for (int i = 0; i < 100 && !Config.ClientDebugMode; i++) Thread.Sleep(100);
+				WaitFor(() => Config.ClientDebugMode);
 				Assert.True(Config.ClientDebugMode);
 				Thread.Sleep(500);
 				Assert.DoesNotContain(Files, f => f.Contains("Journal"));
