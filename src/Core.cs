@@ -151,10 +151,7 @@ namespace Xamarin.InsightsCore
 
             if (clientApiKey == Insights.DebugModeKey)
             {
-                var webposter = new DebugModeWebPoster();
-                var networkAvailability = new DebugNetworkAvailability();
-
-                Initialize(clientApiKey, new WebApi(clientApiKey), networkAvailability, webposter);
+                Initialize(clientApiKey, new WebApi(clientApiKey), new DebugNetworkAvailability(), new DebugModeWebPoster());
                 return;
             }
 
@@ -268,14 +265,13 @@ namespace Xamarin.InsightsCore
         {
             // Finds the marker files written by ProcessUnhandledException; the event is raised
             // once, with true when a startup marker exists.
-            string[] directoryListing = Device.platformServices.GetDirectoryListing();
             bool hasPendingCrashReport = false;
             bool hasPendingStartupCrashReport = false;
 
             var pendingCrashReport = GetResourceId("xamPendingCrashReport", Config.apiKey, ".note");
             var pendingStartupCrashReport = GetResourceId("xamPendingStartupCrashReport", Config.apiKey, ".note");
 
-            foreach (string filename in directoryListing)
+            foreach (string filename in Device.platformServices.GetDirectoryListing())
             {
                 if (filename.EndsWith(pendingCrashReport))
                     hasPendingCrashReport = true;
@@ -366,12 +362,9 @@ namespace Xamarin.InsightsCore
             if (DoChecks())
                 return;
       
-            byte[] blob = args.Blob;
-            string blobType = args.BlobType;
-
             try
             {
-                messageProcessor.SubmitCrashBlob(blob, blobType);
+                messageProcessor.SubmitCrashBlob(args.Blob, args.BlobType);
             }
             catch (Exception ex)
             {
@@ -468,8 +461,7 @@ namespace Xamarin.InsightsCore
             // The handler unsubscribes itself so each Core reports only the first unhandled
             // exception.
             Device.PlatformServices.UnhandledException -= PlatformServicesOnUnhandledException;
-            var lastException = portableUnhandledExceptionEventArgs.Exception;
-            OnUnhandledException(lastException);
+            OnUnhandledException(portableUnhandledExceptionEventArgs.Exception);
         }
 
         private void TaskSchedulerOnUnobservedTaskException(object sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs unobservedTaskExceptionEventArgs)

@@ -49,10 +49,8 @@ namespace Xamarin.InsightsCore
 
                 lock (SyncRoot)
                 {
-                    var existing = Device.core;
-                    if (existing == null)
-                        existing = new Core();
-                    Device.core = existing;
+                    if (core == null)
+                        core = new Core();
                 }
 
                 return core;

@@ -73,7 +73,7 @@ namespace Xamarin.InsightsCore
 						fStream.Flush();
 
 
-						var writeStream = (Stream)fStream;
+						var writeStream = fStream;
 
 						if(compressionMode == CompressionMode.Compress)
 						{

@@ -68,7 +68,7 @@ namespace Xamarin
 
         static void CheckInitialized()
         {
-            var core = InitializedCore;
+            _ = InitializedCore;
         }
 
         static MessageProcessor Processor

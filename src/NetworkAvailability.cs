@@ -57,10 +57,8 @@ namespace Xamarin.InsightsCore
 			lock(lockObj)
 			{
 				ClientPoster = clientPoster;
-				var test = 0;
-				int.TryParse(test.ToString(), out test);
-				if(this.LastCommunicationTime < test)
-					this.LastCommunicationTime = test;
+				if(this.LastCommunicationTime < 0)
+					this.LastCommunicationTime = 0;
 			}
 		}
 		
