@@ -25,8 +25,8 @@ namespace Xamarin.InsightsCore
                 // Keys starting with "eu-" are sent to a second collector host; all other keys go
                 // to the default one.
                 if (apiKey.StartsWith ("eu-"))
-                    return "https://collector-eu.example/api";
-                return "https://collector.example/api";
+                    return Resources.ApiHosts.Europe;
+                return Resources.ApiHosts.Global;
             }
         }
 
@@ -136,7 +136,7 @@ namespace Xamarin.InsightsCore
             } else {
                 // Without compression the text is posted as plain JSON; currentTime carries the
                 // client's Unix timestamp.
-                var messageUri = string.Format ("{0}/{1}?apikey={2}&currentTime={3}", apiHost, "collected", apiKey, Utilities.GetUnixTimestamp());
+                var messageUri = string.Format ("{0}/{1}?apikey={2}&currentTime={3}", apiHost, Resources.Api.Collected, apiKey, Utilities.GetUnixTimestamp());
 
                 webPoster.WebPostString (messageUri, data, CompressionType.None);        
             }
@@ -149,7 +149,7 @@ namespace Xamarin.InsightsCore
                 return;
             }
 
-            var messageUri = string.Format ("{0}/{1}?apikey={2}&currentTime={3}", apiHost, "collected", apiKey, Utilities.GetUnixTimestamp());
+            var messageUri = string.Format ("{0}/{1}?apikey={2}&currentTime={3}", apiHost, Resources.Api.Collected, apiKey, Utilities.GetUnixTimestamp());
 
             Device.PlatformServices.LogDebug ("Sending data to: " + apiHost + "/collected - " + data.Length + " bytes");
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.InsightsCore;
 using Xamarin.InsightsCore.States;
+using Xamarin.InsightsCore.Resources.TrackStrings;
 
 namespace Xamarin.InsightsCore
 {
@@ -201,7 +202,7 @@ namespace Xamarin.InsightsCore
             // The collector asks for device info when it has none; it is sent even when unchanged.
             MessageBus.AddListener(MessageBusEvent.SendDeviceInfo, (eventName, extraData) => messageProcessor.SubmitDeviceInfo(true));
 
-            messageProcessor.Track("X-App-State", "status", "Started");
+            messageProcessor.Track(AppState.Key, AppState.Status, AppState.Started);
 
             // Device info is sent after a 5 second delay; the disposed check drops it if this Core
             // was replaced by then.
@@ -332,26 +333,26 @@ namespace Xamarin.InsightsCore
             switch (fuzzyState)
             {
                 case FuzzyNetworkState.Unlimited:
-                    networkStatus = "wifi";
+                    networkStatus = NetworkChange.StatusWifi;
                     break;
                 case FuzzyNetworkState.Limited:
-                    networkStatus = "cellular";
+                    networkStatus = NetworkChange.StatusCellular;
                     break;
                 case FuzzyNetworkState.Expensive:
-                    networkStatus = "roaming";
+                    networkStatus = NetworkChange.StatusRoaming;
                     break;
                 default:
-                    networkStatus = "unavailable";
+                    networkStatus = NetworkChange.StatusUnknown;
                     break;
             }
 
             var info = new Dictionary<string, string>
             {
-                {"genericStatus", networkStatus},
-                {"detailedStatus", fuzzyNetworkChangeEventArgs.DetailedNetworkType}
+                {NetworkChange.Status, networkStatus},
+                {NetworkChange.DetailedStatus, fuzzyNetworkChangeEventArgs.DetailedNetworkType}
             };
 
-            messageProcessor.Track("X-Network-Change", info);
+            messageProcessor.Track(NetworkChange.Key, info);
             // A network change clears communication failures so sending is retried on the new
             // connection.
             communicationManager.ResetFailures();
@@ -386,8 +387,8 @@ namespace Xamarin.InsightsCore
         {
             try
             {
-                string status = backgroundState ? "Background" : "Resumed";
-                messageProcessor.Track("X-App-State", "status", status);
+                string status = backgroundState ? AppState.Backgrounded : AppState.Resumed;
+                messageProcessor.Track(AppState.Key, AppState.Status, status);
             }
             catch (Exception ex)
             {
@@ -402,7 +403,7 @@ namespace Xamarin.InsightsCore
 
             try
             {
-                messageProcessor.Track("X-App-State", "status", "Terminated");
+                messageProcessor.Track(AppState.Key, AppState.Status, AppState.Terminated);
                 messageProcessor.Save();
             }
             catch (Exception ex)
@@ -447,7 +448,7 @@ namespace Xamarin.InsightsCore
             else
                 IOWriter.WriteDiskImage(GetResourceId("xamPendingCrashReport", Config.apiKey, ".note"), "", CompressionMode.Uncompressed);
 
-            messageProcessor.Track("X-App-State", "status", "Crashed");
+            messageProcessor.Track(AppState.Key, AppState.Status, AppState.Crashed);
             messageProcessor.SubmitUnhandledException(exception, extraData);
             // Saved synchronously because the process may be about to exit.
             messageProcessor.SyncSave();

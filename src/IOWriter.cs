@@ -130,8 +130,7 @@ namespace Xamarin.InsightsCore
 				while (true)
 				{
 					var data = new byte[65536];
-					// 1 << 16 is 65536, the length of the buffer.
-					var read = readStream.Read(data, 0, 1 << 16);
+					var read = readStream.Read(data, 0, data.Length);
 					if (read <= 0)
 						break;
 					chunks.Add(Tuple.Create(data, read));

@@ -30,7 +30,7 @@ namespace Xamarin.InsightsCore
                 lock (clientLock) {
                     if (client_ == null) {
                         client_ = new HttpClient ();
-                        client_.Timeout = TimeSpan.FromSeconds (5);
+                        client_.Timeout = TimeSpan.FromSeconds (Resources.Numbers.NetworkTimeoutLength);
                     }
                 }
                 return client_;
@@ -63,7 +63,7 @@ namespace Xamarin.InsightsCore
         public IDictionary<string, string> TestPing (string host, string apikey)
         {
             try {
-                var message = string.Format ("{0}/{1}?apikey={2}", host, "ping", apikey);
+                var message = string.Format ("{0}/{1}?apikey={2}", host, Resources.Api.Ping, apikey);
                 var response = WebPostMessageReturnResponse(new HttpRequestMessage(HttpMethod.Get, message));
                 Dictionary<string, string> result = new Dictionary<string, string> ();
                 foreach (var header in response.Headers) {
