@@ -112,7 +112,7 @@ namespace InsightsCore.Tests
 		}
 
 		[Fact]
-		public void JobsReachTheCollector()
+		public void CallsReachTheCollector()
 		{
 			using (var collector = new Listener("abc123")) {
 				Insights.Initialize("abc123");
